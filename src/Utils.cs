@@ -13,7 +13,6 @@ using System.Text;
 using System.Xml.Linq;
 using System.Reflection;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
 using Xceed.FileSystem;
 using Xceed.Zip;
 
