@@ -77,6 +77,36 @@ namespace Renmera.Common.Tests
             Assert.ThrowsAny<ArgumentException>(() => validators[3].Validate(null));
         }
 
+        static void UseOfficeServer(string folder)
+        {
+            TestData.UseRegistry("[HKEY_LOCAL_MACHINE\\Software\\Renmera Office Instances]\r\n\"OfficeServerLocation\"=\"" + folder.Replace("\\", "\\\\") + "\\\\\"\r\n");
+        }
+
+        [Fact]
+        public void VerifiesACertificateAgainstTheTrustedCaArchive()
+        {
+            X509Certificate2 leaf = TestData.Cert("leaf");
+            UseOfficeServer(Path.GetTempPath() + "no-such-folder");
+            Assert.Null(X509CertificateUtils.GetTrustedCAList());
+
+            UseOfficeServer(Path.GetDirectoryName(TestData.PathOf("trustedca.zip")));
+            Assert.Equal(2, X509CertificateUtils.GetTrustedCAList().Count);
+            Assert.Equal(TestData.Cert("root").Thumbprint, X509CertificateUtils.getRootCertificate().Thumbprint);
+            Assert.False(X509CertificateUtils.isCertificateCorrect(null, DateTime.Now));
+            try
+            {
+                X509CertificateUtils.setSigningDate(new DateTime(2030, 1, 1));
+                X509CertificateUtils.VerifyCertificate(leaf);
+                Assert.Throws<RenmeraException>(() => X509CertificateUtils.VerifyCertificate(TestData.Cert("other")));
+                X509CertificateUtils.setSigningDate(new DateTime(2000, 1, 1));
+                Assert.Throws<RenmeraException>(() => X509CertificateUtils.VerifyCertificate(leaf));
+            }
+            finally
+            {
+                X509CertificateUtils.setSigningDate(default(DateTime));
+            }
+        }
+
         [Fact]
         public void AddsAndFindsACertificateBySubjectAndSerial()
         {
