@@ -246,7 +246,7 @@ namespace Renmera.Common
             long divisor = (long)Math.Pow(1024, Suffix.Length - 1);
             for (i = 0; i < Suffix.Length; i++)
             {
-                if (bytes > divisor)
+                if (bytes >= divisor)
                 {
                     return String.Format("{0:##.##} {1}", decimal.Divide(bytes, divisor), Suffix[i]);
                 }

@@ -162,7 +162,8 @@ namespace Renmera.Common
             foreach (X509Extension item in certificate.Extensions)
             {
                 X509KeyUsageExtension usageExtension = item as X509KeyUsageExtension;
-                return usageExtension != null && (usageExtension.KeyUsages & X509KeyUsageFlags.DigitalSignature) != 0;
+                if (usageExtension != null)
+                    return (usageExtension.KeyUsages & X509KeyUsageFlags.DigitalSignature) != 0;
             }
            
             return false;

@@ -142,6 +142,10 @@ namespace Renmera.Common.Tests
                 Assert.Null(X509CertificateUtils.GetCertificateFromLocalStore(StoreName.My, StoreLocation.CurrentUser, subCa.SerialNumber, true, out dns));
                 Assert.Null(dns);
                 Assert.Null(X509CertificateUtils.GetCertificateFromLocalStore(StoreName.My, StoreLocation.CurrentUser, "CN=no such certificate", false, out dns));
+
+                // key usage: the leaf's includes DigitalSignature after its basic constraints, the sub CA's does not
+                Assert.NotNull(X509CertificateUtils.GetCertificateFromLocalStore(StoreName.My, StoreLocation.CurrentUser, leaf.SerialNumber, false, true, true, out dns));
+                Assert.Null(X509CertificateUtils.GetCertificateFromLocalStore(StoreName.My, StoreLocation.CurrentUser, subCa.SerialNumber, false, true, true, out dns));
             }
             finally
             {

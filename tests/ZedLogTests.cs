@@ -64,6 +64,16 @@ namespace Renmera.Common.Tests
             Assert.Throws<ArgumentNullException>(() => ZedLog.StartLogging(null));
         }
 
+        [Fact]
+        public void FormatsByteCounts()
+        {
+            Assert.Equal("0 Bytes", ZedLog.FormatBytes(0));
+            Assert.Equal("1 Bytes", ZedLog.FormatBytes(1));
+            Assert.Equal("1 KB", ZedLog.FormatBytes(1024));
+            Assert.Equal("1.5 KB", ZedLog.FormatBytes(1536));
+            Assert.Equal("10 MB", ZedLog.FormatBytes(10485760));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
