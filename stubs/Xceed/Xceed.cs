@@ -15,8 +15,8 @@ namespace Xceed.Zip
     public static class QuickZip
     {
         /// <summary>
-        /// Writes the named files into the zip archive zipFileName, by file name alone unless
-        /// preservePaths is set. Folders are not walked: recursive is not supported.
+        /// Writes the named files into the zip archive zipFileName, each under its file name alone.
+        /// Neither recursion into folders nor paths in the archive are supported: ZedLog asks for neither.
         /// </summary>
         public static void Zip(string zipFileName, bool replaceExisting, bool recursive, bool preservePaths, string[] filesToZip)
         {
@@ -29,7 +29,7 @@ namespace Xceed.Zip
             {
                 foreach (string file in filesToZip)
                 {
-                    archive.CreateEntryFromFile(file, preservePaths ? file : Path.GetFileName(file));
+                    archive.CreateEntryFromFile(file, Path.GetFileName(file));
                 }
             }
         }
