@@ -96,7 +96,7 @@ namespace Renmera.Common
             foreach (X509Extension ext in certificate.Extensions)
             {
 
-                if (ext.Oid.FriendlyName == "Key Usage")
+                if (ext.Oid.Value == "2.5.29.15")
                 {
 
                     X509KeyUsageExtension ku = (X509KeyUsageExtension) ext;
@@ -107,7 +107,7 @@ namespace Renmera.Common
                         | X509KeyUsageFlags.DigitalSignature) == ku.KeyUsages;
      
                 }
-                else if (ext.Oid.FriendlyName == "Basic Constraints")
+                else if (ext.Oid.Value == "2.5.29.19")
                 {
 
                     X509BasicConstraintsExtension bc = (X509BasicConstraintsExtension)ext;
@@ -130,7 +130,7 @@ namespace Renmera.Common
 
     /// <summary>
     /// Provides shared certificate validators for incoming service requests.
-    /// The chain validator does not check revocation.
+    /// The chain validator checks the revocation of the end certificate.
     /// </summary>
     public static class X509CertificateValidation
     {
@@ -142,7 +142,7 @@ namespace Renmera.Common
         public static X509CertificateValidator  getChainValidator()
         {
             X509ChainPolicy policy = new X509ChainPolicy();
-            policy.RevocationMode = X509RevocationMode.NoCheck;
+            policy.RevocationMode = X509RevocationMode.Online;
             policy.RevocationFlag = X509RevocationFlag.EndCertificateOnly;
 
             return X509CertificateValidator.CreateChainTrustValidator(true, policy);

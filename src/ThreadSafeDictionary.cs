@@ -51,7 +51,7 @@ namespace Renmera.Common
             {
                 lock (_Padlock)
                 {
-                    return _Dictionary.Keys;
+                    return new List<TKey>(_Dictionary.Keys);
                 }
             }
         }

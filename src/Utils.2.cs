@@ -277,7 +277,10 @@ namespace Renmera.Common
                 // create a destination file name
                 var exePath = Path.GetDirectoryName(_path) ?? @"c:\";
 
-                var destFilename = Utils.GetNextFilename(Path.Combine(exePath, OldFilenameBase));
+                // the next index that neither an old file nor its zip holds
+                var destFilename = Utils.GetNextFilename(Path.Combine(exePath, OldFilenameBase + (_zipOldFiles ? ".zip" : "")));
+                if (_zipOldFiles)
+                    destFilename = Path.ChangeExtension(destFilename, null);
                 _logStream.Close();
 
                 // Backup current file as old file

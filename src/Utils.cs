@@ -58,7 +58,7 @@ namespace Renmera.Common
                 parameter.DbType = TypeToDbType(parameterValue.GetType());
             }
 
-            parameter.Value = parameterValue;
+            parameter.Value = (object)parameterValue ?? DBNull.Value;
 
             // Add parameter to the collection
             cmd.Parameters.Add(parameter);
@@ -324,7 +324,11 @@ namespace Renmera.Common
             while (result.IndexOf("<") != -1)
             {
                 int startTagPos = result.IndexOf("<");
-                int endTagPos = result.IndexOf(">");
+                int endTagPos = result.IndexOf(">", startTagPos);
+                if (endTagPos == -1)
+                {
+                    break; // an unclosed tag stays as it is
+                }
                 int oldlength = result.Length;
 
                 result = result.Remove(startTagPos, endTagPos - startTagPos + 1);

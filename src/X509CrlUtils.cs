@@ -199,10 +199,13 @@ namespace Renmera.Common
                 if (date < DateTime.Now)
                 {
                     // remove it from the store
-                    bRet = bRet && CertDeleteCRLFromStore(crlPtr);
+                    if (bRet)
+                    {
+                        bRet = CertDeleteCRLFromStore(crlPtr);
 
-                    // restart the enumeration because this pointer is freed now
-                    if (bRet) crlPtr = IntPtr.Zero;
+                        // restart the enumeration because this pointer is freed now, even when the delete failed
+                        crlPtr = IntPtr.Zero;
+                    }
                 }
 
                 crlPtr = CertEnumCRLsInStore(store.StoreHandle, crlPtr);

@@ -36,15 +36,22 @@ namespace Renmera.Common.Tests
             X509Certificate2 leaf = TestData.Cert("leaf"), root = TestData.Cert("root"), subCa = TestData.Cert("subca");
             X509CertificateUtils.AddX509Certificate(root, StoreName.Root, false);
             X509CertificateUtils.AddX509Certificate(subCa, StoreName.CertificateAuthority, false);
+            // Mono's chain reads the CRLs of its user CA store from the files in that folder
+            string crl = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", "CA", "renmera-test.crl");
+            File.Copy(TestData.PathOf("current.crl"), crl, true);
             try
             {
                 X509CertificateValidation.getIssuerValidator(Issuer.ToLower()).Validate(leaf);
                 X509CertificateValidation.getDatesValidator(new DateTime(2030, 1, 1)).Validate(leaf);
                 X509CertificateValidation.getCriticalExtentionValidator().Validate(leaf);
                 X509CertificateValidation.getChainValidator().Validate(leaf);
+
+                File.Copy(TestData.PathOf("revoked.crl"), crl, true);
+                Assert.ThrowsAny<Exception>(() => X509CertificateValidation.getChainValidator().Validate(leaf));
             }
             finally
             {
+                File.Delete(crl);
                 RemoveFromStore(StoreName.Root, root);
                 RemoveFromStore(StoreName.CertificateAuthority, subCa);
             }

@@ -42,7 +42,7 @@ namespace Renmera.Common.Tests
             Assert.Equal(DbType.Int64, command.Parameters["@id"].DbType);
             Assert.Equal(5L, command.Parameters["@id"].Value);
             Assert.Equal(DbType.String, command.Parameters["@name"].DbType);
-            Assert.Null(command.Parameters["@none"].Value);
+            Assert.Equal(DBNull.Value, command.Parameters["@none"].Value);
             Assert.Equal(DbType.DateTime, DbUtils.TypeToDbType(typeof(DateTime)));
             Assert.Equal(DbType.Object, DbUtils.TypeToDbType(typeof(Guid)));
         }
@@ -86,6 +86,8 @@ namespace Renmera.Common.Tests
             Assert.False(Utils.IsDateTime("31/02/2026", "dd/MM/yyyy"));
 
             Assert.Equal("ab", Utils.RemoveHTMLTags("<p>a&nbsp;<b>b</b></p>\n"));
+            Assert.Equal("1 > 0 x", Utils.RemoveHTMLTags("1 > 0 <b>x</b>"));
+            Assert.Equal("x < 1", Utils.RemoveHTMLTags("<b>x < 1"));
 
             Assert.Equal("x", Utils.GetElementValueOrNull(new XElement("a", " x ")));
             Assert.Null(Utils.GetElementValueOrNull(new XElement("a", " ")));
@@ -126,6 +128,10 @@ namespace Renmera.Common.Tests
             Assert.Equal(0, dictionary["missing"]);
             Assert.True(dictionary.TryGetValue("a", out value));
             Assert.Equal(new[] { "a" }, dictionary.Keys);
+            foreach (string key in dictionary.Keys)
+            {
+                dictionary[key + "2"] = 3; // the keys are a copy that a write leaves alone
+            }
             Assert.True(dictionary.Remove("a"));
             Assert.False(dictionary.TryGetValue("a", out value));
         }

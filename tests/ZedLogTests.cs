@@ -102,6 +102,15 @@ namespace Renmera.Common.Tests
             {
                 Assert.Equal(10485761, new FileInfo(old).Length);
             }
+
+            // the next rollover takes the next index
+            using (FileStream stream = File.Create(file))
+            {
+                stream.SetLength(10485761);
+            }
+            ZedLog.StartLogging(file, "1", zipOldFiles);
+            ZedLog.StopLogging();
+            Assert.True(File.Exists(Path.Combine(folder, "RenmeraClinicalService-2.log" + (zipOldFiles ? ".zip" : ""))));
         }
     }
 }
