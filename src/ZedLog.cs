@@ -275,10 +275,10 @@ namespace Renmera.Common
             if (fileInfo.Length > MaxFileSize) // file size larger than maximum
             {
                 // create a destination file name
-                var exePath = Path.GetDirectoryName(_path) ?? @"c:\";
+                var logPath = Path.GetDirectoryName(_path) ?? @"c:\";
 
                 // the next index that neither an old file nor its zip holds
-                var destFilename = Utils.GetNextFilename(Path.Combine(exePath, OldFilenameBase + (_zipOldFiles ? ".zip" : "")));
+                var destFilename = Utils.GetNextFilename(Path.Combine(logPath, OldFilenameBase + (_zipOldFiles ? ".zip" : "")));
                 if (_zipOldFiles)
                     destFilename = Path.ChangeExtension(destFilename, null);
                 _logStream.Close();
