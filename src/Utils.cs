@@ -95,7 +95,7 @@ namespace Renmera.Common
             {
                 foreach (Enum val in Enum.GetValues(enumVal.GetType()))
                 {
-                    TAttribute attribute = Utils.GetAttributeValue<TAttribute>((Enum)val);
+                    TAttribute attribute = Utils.GetAttributeValue<TAttribute>(val);
                     if (attribute != null)
                     {
                         var prop = attribute.GetType().GetProperty(attrName);
