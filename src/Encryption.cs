@@ -51,8 +51,8 @@ namespace Renmera.Common
             char[] cArray = s.ToCharArray();
             for (int i = 0; i < cArray.Length; i++)
             {
-                BitArray b = new BitArray(new byte[] { Convert.ToByte(cArray.GetValue(i)) });
-                BitArray k = new BitArray(new byte[] { Convert.ToByte(EncryptKey.ToArray().GetValue((1 + (i - 1)) % 9)) });
+                BitArray b = new BitArray(new byte[] { Convert.ToByte(cArray[i]) });
+                BitArray k = new BitArray(new byte[] { Convert.ToByte(EncryptKey[i % EncryptKey.Length]) });
                 BitArray result = b.Xor(k);
 
                 char o = (char)ConvertToByte(result);
