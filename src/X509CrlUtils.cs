@@ -129,7 +129,7 @@ namespace Renmera.Common
             // look for crls in store only if allowedIssuer is not empty
             if (!string.IsNullOrEmpty(allowedIssuer))
             {
-                IntPtr crlPtr = CertEnumCRLsInStore(store.StoreHandle, new IntPtr());
+                IntPtr crlPtr = CertEnumCRLsInStore(store.StoreHandle, IntPtr.Zero);
 
                 while (!crlPtr.Equals(IntPtr.Zero))
                 {
@@ -143,7 +143,7 @@ namespace Renmera.Common
                     {
                         // found valid CRL so add its context to collection
                         Array.Resize(ref availableCRLs, availableCRLs.Length + 1);
-                        availableCRLs.SetValue(context, availableCRLs.Length - 1);
+                        availableCRLs[availableCRLs.Length - 1] = context;
                     }
 
                     crlPtr = CertEnumCRLsInStore(store.StoreHandle, crlPtr);
@@ -175,8 +175,6 @@ namespace Renmera.Common
             if (!bRet)
                 throw new Exception("CryptQueryObject error #" + Marshal.GetLastWin32Error());
 
-            CRL_CONTEXT context = (CRL_CONTEXT)Marshal.PtrToStructure(pCrlContext, typeof(CRL_CONTEXT));
-
             // now add it to the store
             IntPtr ppStoreContext = IntPtr.Zero;
             return CertAddCRLContextToStore(store.StoreHandle, pCrlContext, CERT_STORE_ADD_ALWAYS, 
@@ -186,7 +184,7 @@ namespace Renmera.Common
         public static bool removeExpriredCrls(X509Store store)
         {
             bool bRet = true;
-            IntPtr crlPtr = CertEnumCRLsInStore(store.StoreHandle, new IntPtr());
+            IntPtr crlPtr = CertEnumCRLsInStore(store.StoreHandle, IntPtr.Zero);
             while (!crlPtr.Equals(IntPtr.Zero))
             {
                 // get the CRL context and info
