@@ -89,7 +89,6 @@ namespace Renmera.Common
                 throw new ArgumentNullException("certificate is null");
             }
 
-            bool isCrit = false;
             bool isKU = false;
             bool isBc = false;
 
@@ -117,7 +116,7 @@ namespace Renmera.Common
                 }
             }
 
-            isCrit = (isKU) && (isBc);
+            bool isCrit = isKU && isBc;
 
             if (!isCrit)
             {
